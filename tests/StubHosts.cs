@@ -27,9 +27,8 @@ namespace EnterpriseWechatService.Tests
 
         public StubHosts()
         {
-            int apiPort = FreePort();
-            string stubsDll = typeof(StubHosts).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "StubsDll").Value;
-            var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --api {1}", stubsDll, apiPort))
+            int apiPort = FreePort(), sqlPort = FreePort();
+            var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --api {1} --sql {2} \"{3}\"", Metadata("StubsDll"), apiPort, sqlPort, Metadata("Schema")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -44,13 +43,24 @@ namespace EnterpriseWechatService.Tests
                 if (e.Data.Contains("messaging API stand-in on")) ready.Set();
             };
             process.BeginOutputReadLine();
-            Assert.True(ready.Wait(TimeSpan.FromSeconds(30)), "the stand-in did not start");
+            Assert.True(ready.Wait(TimeSpan.FromSeconds(30)), "the stand-ins did not start");
 
             Cnn.InterfaceUrl = string.Format("http://127.0.0.1:{0}/cgi-bin", apiPort);
             Cnn.corpid = "ww-stub-corp";
             Cnn.corpsecret = "stub-secret";
             Cnn.AgentId = 1000003;
             Cnn.logStr = LogFolder;
+            ConnectionString = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=ERP;User ID=sa;Password=stand-in;", sqlPort);
+        }
+
+        /// <summary>
+        /// Points at the SQL Server stand-in, which holds the schema of src/EnterpriseWechatService.sql.
+        /// </summary>
+        public readonly string ConnectionString;
+
+        static string Metadata(string key)
+        {
+            return typeof(StubHosts).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
         }
 
         /// <summary>
