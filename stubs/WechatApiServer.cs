@@ -4,7 +4,6 @@
 // its output for every message it accepts.
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 sealed class WechatApiServer
@@ -37,7 +36,7 @@ sealed class WechatApiServer
             {
                 answer = Answer(context.Request.Url.AbsolutePath, context.Request.QueryString, body);
             }
-            catch (Exception ex) when (ex is JsonException || ex is InvalidOperationException || ex is FormatException)
+            catch (Exception)
             {
                 answer = Reply(47001, "data format error");
             }
