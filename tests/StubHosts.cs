@@ -17,11 +17,11 @@ namespace EnterpriseWechatService.Tests
 {
     /// <summary>
     /// Starts the stand-ins from stubs/ on free loopback ports and points Cnn at them, as a caller's
-    /// settings would. Lines that the stand-ins print are kept in Output.
+    /// settings would. Lines that the stand-ins print are kept for Lines.
     /// </summary>
     public sealed class StubHosts : IDisposable
     {
-        public readonly List<string> Output = new List<string>();
+        readonly List<string> Output = new List<string>();
         public readonly string LogFolder = Path.Combine(Path.GetTempPath(), "ews-tests-" + Guid.NewGuid().ToString("N"));
         readonly Process process;
 
