@@ -157,6 +157,7 @@ sealed class TdsServer
         var w = new BinaryWriter(new MemoryStream());
         var r = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
         byte doneToken = type == 0x03 ? DoneInProcToken : DoneToken;
+        byte lastToken = type == 0x03 ? DoneProcToken : DoneToken;
         try
         {
             if (type == 0x01 || type == 0x03)
@@ -197,7 +198,7 @@ sealed class TdsServer
             w.Write(server);
             w.Write((byte)0);
             w.Write(1);
-            Done(w, type == 0x03 ? DoneProcToken : DoneToken, DoneError, 0, 0);
+            Done(w, lastToken, DoneError, 0, 0);
             return ((MemoryStream)w.BaseStream).ToArray();
         }
         if (type == 0x03)
@@ -205,7 +206,7 @@ sealed class TdsServer
             w.Write((byte)0x79); // RETURNSTATUS
             w.Write(0);
         }
-        Done(w, type == 0x03 ? DoneProcToken : DoneToken, 0, 0, 0);
+        Done(w, lastToken, 0, 0, 0);
         return ((MemoryStream)w.BaseStream).ToArray();
     }
 
