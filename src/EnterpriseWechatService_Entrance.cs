@@ -22,9 +22,10 @@ namespace EnterpriseWechatService
 
         /// <summary>
         /// Reads pending rows through the stored procedure and pushes each one. Returns the outcome
-        /// of the last push attempted. If no row reaches the push step (no rows, failed lookups,
-        /// empty userid), the default result, false with no message, is returned. Database and
-        /// procedure errors are rethrown.
+        /// of the last push attempted. A row with an empty mobile or content is skipped and left
+        /// pending. If no row reaches the push step (no rows, failed lookups, empty userid), the
+        /// default result, false with no message, is returned. Database and procedure errors are
+        /// rethrown.
         /// </summary>
         public ExecResult Pull_ShortMessage(string BussID, string BusinessType, string BusinessDetailedType, string CommID, string mySQLContionString)
         {
@@ -52,7 +53,7 @@ namespace EnterpriseWechatService
                     {
                         mobile = dr["Mobile"].ToString();
                         Content = dr["Content"].ToString();
-                        if (!string.IsNullOrEmpty(mobile) || !string.IsNullOrEmpty(Content))
+                        if (!string.IsNullOrEmpty(mobile) && !string.IsNullOrEmpty(Content))
                         {
                             // The lookup runs once per row with no caching, so a mobile number
                             // that appears in several rows is looked up each time.

@@ -38,7 +38,9 @@ namespace EnterpriseWechatService.Tests
                     (N'B1', N'请假', N'年假', N'C1', N'13800000001', N'年假待审批'),
                     (N'B1', N'请假', N'年假', N'C1', N'13800000002', N'年假已通过'),
                     (N'B1', N'请假', N'年假', N'C1', N'13900000000', N'无此手机号'),
-                    (N'B2', N'请假', N'年假', N'C1', N'13800000001', N'另一单据')");
+                    (N'B2', N'请假', N'年假', N'C1', N'13800000001', N'另一单据'),
+                    (N'B1', N'请假', N'年假', N'C1', N'', N'无手机号'),
+                    (N'B1', N'请假', N'年假', N'C1', N'13800000002', N'')");
 
             ExecResult result = new EnterpriseWechatService_Entrance().Pull_ShortMessage("B1", "请假", "年假", "C1", stubs.ConnectionString);
 
@@ -51,6 +53,8 @@ namespace EnterpriseWechatService.Tests
             Assert.Equal("是", rows[2]["IsPush"]);
             Assert.StartsWith("根据手机号获取userid失败，手机号【13900000000】接口调用失败,【返回码:46004", (string)rows[2]["PushResult"]);
             Assert.Equal(System.DBNull.Value, rows[3]["IsPush"]);
+            Assert.Equal(System.DBNull.Value, rows[4]["IsPush"]);
+            Assert.Equal(System.DBNull.Value, rows[5]["IsPush"]);
 
             Query("DROP TABLE Tb_Hspr_WechatProcessPushLog");
             Assert.Throws<SqlException>(() => new EnterpriseWechatService_Entrance().Pull_ShortMessage("B1", "请假", "年假", "C1", stubs.ConnectionString));
