@@ -7,7 +7,7 @@ using Xunit;
 namespace EnterpriseWechatService.Tests
 {
     /// <summary>
-    /// Job 5 through both stand-ins, and job 7.
+    /// The batch push through both stand-ins, and reading a setting.
     /// </summary>
     [Collection("stubs")]
     public class BatchPushTests

@@ -8,7 +8,8 @@ using Xunit;
 namespace EnterpriseWechatService.Tests
 {
     /// <summary>
-    /// Jobs 1-4 and 6 against the messaging API stand-in, with the members of stubs/wechat-data.json.
+    /// Token, userid, department, message and log calls against the messaging API stand-in, with the
+    /// members of stubs/wechat-data.json.
     /// </summary>
     [Collection("stubs")]
     public class MessagingApiTests
@@ -127,7 +128,7 @@ namespace EnterpriseWechatService.Tests
     }
 
     /// <summary>
-    /// Job 8: the reply helpers as a caller uses them.
+    /// The reply helpers as a caller uses them.
     /// </summary>
     public class ReplyHelperTests
     {
