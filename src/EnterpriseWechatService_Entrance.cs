@@ -29,7 +29,7 @@ namespace EnterpriseWechatService
         /// </summary>
         public ExecResult Pull_ShortMessage(string BussID, string BusinessType, string BusinessDetailedType, string CommID, string mySQLContionString)
         {
-            ExecResult affalCount = new ExecResult();
+            ExecResult execResult = new ExecResult();
             System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
             try
             {
@@ -128,7 +128,7 @@ namespace EnterpriseWechatService
                                     }
                                     // Overwritten on every push, so only the last pushed row's
                                     // outcome is returned.
-                                    affalCount = ER_Push;
+                                    execResult = ER_Push;
                                 }
                             }
                             else
@@ -157,12 +157,12 @@ namespace EnterpriseWechatService
             {
                 // The exception is rethrown with its original stack, so these fields never reach
                 // the caller.
-                affalCount.result = false;
-                affalCount.msg = "程序异常!";
-                affalCount.data = ex.ToString();
+                execResult.result = false;
+                execResult.msg = "程序异常!";
+                execResult.data = ex.ToString();
                 throw;
             }
-            return affalCount;
+            return execResult;
         }
         /// <summary>
         /// 企业微信推送
