@@ -30,7 +30,6 @@ namespace EnterpriseWechatService
         public ExecResult Pull_ShortMessage(string BussID, string BusinessType, string BusinessDetailedType, string CommID, string mySQLContionString)
         {
             ExecResult execResult = new ExecResult();
-            System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
             try
             {
                 string strSql_Back = string.Empty;
@@ -100,7 +99,7 @@ namespace EnterpriseWechatService
                                         // the userid lookup, not from the push call. The push
                                         // failure reaches the database only through ER_Push.msg
                                         // inside PushResult.
-                                        int rt = new Cnn_Data(mySQLContionString).Execute(strSql_Back,
+                                        new Cnn_Data(mySQLContionString).Execute(strSql_Back,
                                             new SqlParameter("@PushResult", string.Format("推送信息失败，根据手机号获取userid成功，手机号【{0}】userid【{1}】错误信息:{2}", dr["Mobile"], userid, ER_Push.msg)),
                                             new SqlParameter("@WechatUserid", userid),
                                             new SqlParameter("@Request", ER_Mobile.strRequest ?? ""),
@@ -119,7 +118,7 @@ namespace EnterpriseWechatService
                                                     WHERE IID = @IID ";
                                         // Same columns as the failure branch. The stored exchange
                                         // is again the lookup's, not the push's.
-                                        int rt = new Cnn_Data(mySQLContionString).Execute(strSql_Back,
+                                        new Cnn_Data(mySQLContionString).Execute(strSql_Back,
                                             new SqlParameter("@WechatUserid", userid),
                                             new SqlParameter("@Request", ER_Mobile.strRequest ?? ""),
                                             new SqlParameter("@Response", ER_Mobile.strResponse ?? ""),
@@ -142,7 +141,7 @@ namespace EnterpriseWechatService
                                                     Response = @Response,
                                                     InterfaceUrl = @InterfaceUrl
                                                     WHERE IID = @IID ";
-                                int rt = new Cnn_Data(mySQLContionString).Execute(strSql_Back,
+                                new Cnn_Data(mySQLContionString).Execute(strSql_Back,
                                     new SqlParameter("@PushResult", string.Format("根据手机号获取userid失败，手机号【{0}】{1}", dr["Mobile"], ER_Mobile.msg)),
                                     new SqlParameter("@Request", ER_Mobile.strRequest ?? ""),
                                     new SqlParameter("@Response", ER_Mobile.strResponse ?? ""),
