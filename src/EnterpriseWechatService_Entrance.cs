@@ -207,7 +207,7 @@ namespace EnterpriseWechatService
                 System.Collections.Hashtable hashtable = new System.Collections.Hashtable();
                 hashtable.Add("mobile", mobile);
                 EnterpriseWechatService_Pull enterpriseWechatService_Pull = new EnterpriseWechatService_Pull();
-                execResult = enterpriseWechatService_Pull.AccessControlDevice(hashtable, "Post", "获取userid");
+                execResult = enterpriseWechatService_Pull.RequestInterface(hashtable, "Post", "获取userid");
                 if (execResult.result)
                 {
                     System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -251,7 +251,7 @@ namespace EnterpriseWechatService
                 System.Collections.Hashtable hashtable = new System.Collections.Hashtable();
                 hashtable.Add("userid", userid);
                 EnterpriseWechatService_Pull enterpriseWechatService_Pull = new EnterpriseWechatService_Pull();
-                execResult = enterpriseWechatService_Pull.AccessControlDevice(hashtable, "Get", "获取成员部门");
+                execResult = enterpriseWechatService_Pull.RequestInterface(hashtable, "Get", "获取成员部门");
                 if (execResult.result)
                 {
                     System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -291,7 +291,7 @@ namespace EnterpriseWechatService
             {
                 System.Collections.Hashtable hashtable = new System.Collections.Hashtable();
                 EnterpriseWechatService_Pull enterpriseWechatService_Pull = new EnterpriseWechatService_Pull();
-                execResult = enterpriseWechatService_Pull.AccessControlDevice(hashtable, "Post", "发送应用消息_文本", sendTextJson);
+                execResult = enterpriseWechatService_Pull.RequestInterface(hashtable, "Post", "发送应用消息_文本", sendTextJson);
                 if (execResult.result)
                 {
                     System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -329,7 +329,7 @@ namespace EnterpriseWechatService
             {
                 System.Collections.Hashtable hashtable = new System.Collections.Hashtable();
                 EnterpriseWechatService_Pull enterpriseWechatService_Pull = new EnterpriseWechatService_Pull();
-                execResult = enterpriseWechatService_Pull.AccessControlDevice(hashtable, "Get", "获取token");
+                execResult = enterpriseWechatService_Pull.RequestInterface(hashtable, "Get", "获取token");
                 if (execResult.result)
                 {
                     System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();

@@ -33,7 +33,7 @@ namespace EnterpriseWechatService
         /// <param name="interfaceName">接口名称</param>
         /// <param name="strBody">Post的请求体</param>
         /// <returns></returns>
-        public ExecResult AccessControlDevice(Hashtable hashtable, string method, string interfaceName, string strBody = "")
+        public ExecResult RequestInterface(Hashtable hashtable, string method, string interfaceName, string strBody = "")
         {
             ExecResult execResult = new ExecResult();
             try
