@@ -92,11 +92,11 @@ namespace EnterpriseWechatService
             try
             {
                 conn.Open();
-                using (SqlDataAdapter cmd = new SqlDataAdapter(sql, conn))
+                using (SqlDataAdapter da = new SqlDataAdapter(sql, conn))
                 {
                     DataSet dataSet = new DataSet();
-                    cmd.Fill(dataSet);
-                    cmd.Dispose();
+                    da.Fill(dataSet);
+                    da.Dispose();
                     return dataSet.Tables[0];
                 }
             }
@@ -120,11 +120,11 @@ namespace EnterpriseWechatService
             try
             {
                 conn.Open();
-                using (SqlDataAdapter cmd = new SqlDataAdapter(sql, conn))
+                using (SqlDataAdapter da = new SqlDataAdapter(sql, conn))
                 {
                     DataSet dataSet = new DataSet();
-                    cmd.Fill(dataSet);
-                    cmd.Dispose();
+                    da.Fill(dataSet);
+                    da.Dispose();
                     return dataSet;
                 }
             }
@@ -152,14 +152,14 @@ namespace EnterpriseWechatService
             try
             {
                 conn.Open();
-                using (SqlDataAdapter cmd = new SqlDataAdapter(sql, conn))
+                using (SqlDataAdapter da = new SqlDataAdapter(sql, conn))
                 {
                     // The parameters are attached to this command. A SqlParameter can belong to
                     // only one command's collection, so reusing the same instances in another call
                     // throws.
-                    cmd.SelectCommand.Parameters.AddRange(parameters);
+                    da.SelectCommand.Parameters.AddRange(parameters);
                     DataSet dataSet = new DataSet();
-                    cmd.Fill(dataSet);
+                    da.Fill(dataSet);
                     return dataSet;
                 }
             }
